@@ -319,7 +319,7 @@ namespace Dordator.Rings
             try
             {
                 cfg = RingSettings.Load();
-                if (!cfg.enabled) { enabled = false; return; }
+                if (!cfg.enabled) { RLog.Info("ring fields off in the settings"); enabled = false; return; }
                 if (!Rn.Available) { RLog.Error(Rn.Error + " - ring fields off"); enabled = false; return; }
                 Shader rm, gr;
 
@@ -561,6 +561,9 @@ namespace Dordator.Rings
 
         private void Scan()
         {
+            // The fade state lives in the ring entries, so the meshes are put back before the
+            // entries are rebuilt.
+            RestoreMeshes();
             rings.Clear();
             foreach (UnityEngine.Object o in Resources.FindObjectsOfTypeAll(ringType))
             {
