@@ -64,8 +64,6 @@ namespace UnityEngine {
 		public bool activeInHierarchy { get { return activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
 		public Scene scene { get { return new Scene(this); } }
 
-		public void SetActive(bool on) { activeSelf = on; }
-
 		public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
 
 		public Component AddComponent(Type t) {
@@ -106,16 +104,7 @@ namespace UnityEngine {
 			get { return parent == null ? localRotation : parent.rotation * localRotation; }
 			set { localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value; }
 		}
-		public Vector3 position {
-			get { return parent == null ? localPosition : parent.TransformPoint(localPosition); }
-			set {
-				localPosition = parent == null ? value : Quaternion.Inverse(parent.rotation) * (value - parent.position);
-				if (parent != null) {
-					Vector3 s = parent.lossyScale;
-					localPosition = new Vector3(localPosition.x / s.x, localPosition.y / s.y, localPosition.z / s.z);
-				}
-			}
-		}
+		public Vector3 position { get { return parent == null ? localPosition : parent.TransformPoint(localPosition); } }
 		public Vector3 lossyScale { get { return parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale); } }
 		public Vector3 forward { get { return rotation * Vector3.forward; } }
 		public Vector3 right { get { return rotation * Vector3.right; } }
@@ -210,7 +199,7 @@ namespace UnityEngine {
 		public static int frameCount { get; internal set; }
 		public static float unscaledTime { get; internal set; }
 		public static float unscaledDeltaTime { get; internal set; }
-		public static float fixedDeltaTime { get; set; } = 0.02f;
+		public static float fixedDeltaTime { get; } = 0.02f;
 	}
 
 	public enum KeyCode { None, Home, Insert, PageUp, End, PageDown, M }
