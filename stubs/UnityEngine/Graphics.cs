@@ -316,9 +316,10 @@ namespace UnityEngine {
 		// Resamples the source into the target, reading it at uv * scale + offset.
 		public static void Blit(Texture src, RenderTexture dst, Vector2 scale, Vector2 offset) {
 			for (int y = 0; y < dst.height; ++y) {
+				float v = (y + 0.5f) / dst.height * scale.y + offset.y;
 				for (int x = 0; x < dst.width; ++x) {
+					float u = (x + 0.5f) / dst.width * scale.x + offset.x;
 					for (int c = 0; c < 4; ++c) {
-						float u = (x + 0.5f) / dst.width * scale.x + offset.x, v = (y + 0.5f) / dst.height * scale.y + offset.y;
 						dst.pixels[(y * dst.width + x) * 4 + c] = (byte)Mathf.RoundToInt(src.Sample(u, v, c));
 					}
 				}
