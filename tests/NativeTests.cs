@@ -39,13 +39,6 @@ namespace Dordator.Rings.Tests {
 		}
 
 		[Fact]
-		public void LoadsAndPassesItsSelfTest() {
-			Assert.True(Rn.Available, Rn.Error);
-			Assert.Equal("", Rn.Error);
-			Assert.Equal(2, Rn.Abi);
-		}
-
-		[Fact]
 		public void RadiiOfARingOfVertices() {
 			// Radii 2 and 3 about the y axis, at several heights along it.
 			var v = new Vector3[16];

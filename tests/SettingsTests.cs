@@ -25,12 +25,12 @@ namespace Dordator.Rings.Tests {
 		public void RootsMergeInOrderAndValuesAreClamped() {
 			RingSettings s = Load(
 				"DORDATOR_VISUALS { RINGS { rockDensity = 2 // first\n coMove = true\n RING { body = Jool\n innerKm = 7200 } } }",
-				"DORDATOR_VISUALS\n{\n RINGS\n {\n  rockDensity = 3.5\n  dustSteps = 500\n  sizeRef = -4\n  RING { maxOpacity = 0.5 }\n  RING\n  {\n   body = Sarnus\n  }\n }\n}");
+				"DORDATOR_VISUALS\n{\n RINGS\n {\n  rockDensity = 3.5\n  dustSteps = 500\n  sizeRef = -4\n  RING { maxOpacity = 0.5 }\n  RING\n  {\n   body = Eeloo\n  }\n }\n}");
 			Assert.Equal(3.5f, s.rockDensity);
 			Assert.True(s.coMove);
 			Assert.Equal(160, s.dustSteps);
 			Assert.Equal(0f, s.sizeRef);
-			Assert.Equal(new[] { "Jool", "Sarnus" }, s.tunes.ConvertAll(t => t.body).ToArray());
+			Assert.Equal(new[] { "Jool", "Eeloo" }, s.tunes.ConvertAll(t => t.body).ToArray());
 			Assert.Equal(7200, s.tunes[0].innerKm);
 			Assert.Equal(-1, s.tunes[1].innerKm);
 			Assert.Equal(1500f, s.dustSigma);

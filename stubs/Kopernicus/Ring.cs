@@ -32,7 +32,6 @@ namespace Kopernicus.Components {
 		void Start() {
 			const int steps = 128;
 			var verts = new List<Vector3>();
-			var uv = new List<Vector2>();
 			var tris = new List<int>();
 			for (int i = 0; i <= steps; ++i) {
 				float a = i * 2f * Mathf.PI / steps;
@@ -40,7 +39,6 @@ namespace Kopernicus.Components {
 					// In scaled-space units, the normal along local Y.
 					float s = (float)(r / 1000.0 * referenceBody.Radius / ScaledSpace.ScaleFactor);
 					verts.Add(new Vector3(Mathf.Cos(a) * s, 0f, Mathf.Sin(a) * s));
-					uv.Add(new Vector2(r == innerRadius ? 0f : 1f, 0f));
 				}
 				if (i < steps) {
 					tris.AddRange(new[] { 2 * i, 2 * i + 2, 2 * i + 1, 2 * i + 1, 2 * i + 2, 2 * i + 3 });
@@ -48,7 +46,6 @@ namespace Kopernicus.Components {
 			}
 			var mesh = new Mesh { name = name + " ring" };
 			mesh.SetVertices(verts);
-			mesh.uv = uv.ToArray();
 			mesh.SetTriangles(tris, 0);
 			mesh.RecalculateBounds();
 			gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;

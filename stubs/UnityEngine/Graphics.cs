@@ -79,9 +79,7 @@ namespace UnityEngine {
 	}
 
 	public sealed class Texture3D : Texture {
-		public Texture3D(int w, int h, int d, TextureFormat format, bool mipChain) { width = w; height = h; depth = d; }
-
-		public int depth { get; private set; }
+		public Texture3D(int w, int h, int d, TextureFormat format, bool mipChain) { width = w; height = h; }
 
 		public void SetPixelData(byte[] data, int mip) { pixels = (byte[])data.Clone(); }
 
@@ -111,7 +109,6 @@ namespace UnityEngine {
 
 	public sealed class Mesh : Object {
 		public Vector3[] vertices = new Vector3[0];
-		public Vector2[] uv = new Vector2[0];
 		public int[] triangles = new int[0];
 		public Bounds bounds;
 		public bool isReadable { get { return true; } }
@@ -182,11 +179,8 @@ namespace UnityEngine {
 		uint counter;
 
 		public ComputeBuffer(int count, int stride, ComputeBufferType type = ComputeBufferType.Default) {
-			this.count = count;
 			data = new byte[count * stride];
 		}
-
-		public int count { get; private set; }
 
 		public void SetData(Array a) { SetData(a, 0, 0, a.Length); }
 
@@ -274,41 +268,39 @@ namespace UnityEngine {
 
 	// One recorded draw: what the host reads back of a frame.
 	public sealed class DrawCall {
-		public Mesh mesh;
 		public Material material;
 		public Camera camera;
 		public int instances;
 		public Matrix4x4[] matrices;
-		public ShadowCastingMode shadows;
 	}
 
 	public static class Graphics {
 		// This frame's draws; the frame loop clears them.
 		public static readonly List<DrawCall> drawn = new List<DrawCall>();
 
-		static void Record(Mesh m, Material mat, Camera c, int n, Matrix4x4[] ms, ShadowCastingMode sh) {
-			drawn.Add(new DrawCall { mesh = m, material = mat, camera = c, instances = n, matrices = ms, shadows = sh });
+		static void Record(Material mat, Camera c, int n, Matrix4x4[] ms) {
+			drawn.Add(new DrawCall { material = mat, camera = c, instances = n, matrices = ms });
 		}
 
 		public static void DrawMesh(Mesh mesh, Matrix4x4 m, Material mat, int layer, Camera cam, int submesh, MaterialPropertyBlock props,
 			ShadowCastingMode sh, bool receive) {
-			Record(mesh, mat, cam, 1, new[] { m }, sh);
+			Record(mat, cam, 1, new[] { m });
 		}
 
 		public static void DrawMeshInstanced(Mesh mesh, int submesh, Material mat, Matrix4x4[] ms, int n, MaterialPropertyBlock props,
 			ShadowCastingMode sh, bool receive, int layer, Camera cam) {
-			Record(mesh, mat, cam, n, ms.Take(n).ToArray(), sh);
+			Record(mat, cam, n, ms.Take(n).ToArray());
 		}
 
 		public static void DrawMeshInstancedProcedural(Mesh mesh, int submesh, Material mat, Bounds b, int n, MaterialPropertyBlock props,
 			ShadowCastingMode sh, bool receive, int layer, Camera cam, LightProbeUsage lp, LightProbeProxyVolume v) {
-			Record(mesh, mat, cam, n, null, sh);
+			Record(mat, cam, n, null);
 		}
 
 		// The instance count is read from the arguments buffer, 4 bytes into the draw's block.
 		public static void DrawMeshInstancedIndirect(Mesh mesh, int submesh, Material mat, Bounds b, ComputeBuffer args, int offset,
 			MaterialPropertyBlock props, ShadowCastingMode sh, bool receive, int layer, Camera cam, LightProbeUsage lp, LightProbeProxyVolume v) {
-			Record(mesh, mat, cam, (int)BitConverter.ToUInt32(args.data, offset + 4), null, sh);
+			Record(mat, cam, (int)BitConverter.ToUInt32(args.data, offset + 4), null);
 		}
 
 		public static void Blit(Texture src, RenderTexture dst) { Blit(src, dst, new Vector2(1, 1), new Vector2(0, 0)); }

@@ -52,7 +52,6 @@ namespace UnityEngine {
 		public float x, y, z, w;
 		public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 		public static Vector4 zero => new Vector4(0, 0, 0, 0);
-		public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0);
 	}
 
 	[StructLayout(LayoutKind.Sequential)]
@@ -152,7 +151,6 @@ namespace UnityEngine {
 	public struct Color {
 		public float r, g, b, a;
 		public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-		public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 		public static Color white => new Color(1, 1, 1, 1);
 		public static Color operator *(Color c, float f) => new Color(c.r * f, c.g * f, c.b * f, c.a * f);
 	}
