@@ -9,8 +9,6 @@ using Kopernicus.Components;
 using UnityEngine;
 
 public static class FlightScene {
-	static ConfigNode scene;
-
 	static string Str(ConfigNode n, string key, string def) { return n?.GetValue(key) ?? def; }
 	static double Num(ConfigNode n, string key, double def) { return double.Parse(Str(n, key, def.ToString("R", CultureInfo.InvariantCulture)), CultureInfo.InvariantCulture); }
 	static bool Bool(ConfigNode n, string key, bool def) { return bool.Parse(Str(n, key, def.ToString())); }
@@ -39,7 +37,7 @@ public static class FlightScene {
 			return 2;
 		}
 		string file = Path.GetFullPath(args[0]), here = Path.GetDirectoryName(file);
-		scene = ConfigNode.Load(file).GetNode("SCENE");
+		ConfigNode scene = ConfigNode.Load(file).GetNode("SCENE");
 		// The game root holds GameData/: the repository root unless the scene names another.
 		string root = Path.GetFullPath(Path.Combine(here, Str(scene, "root", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../.."))));
 		KSPUtil.ApplicationRootPath = root + Path.DirectorySeparatorChar;

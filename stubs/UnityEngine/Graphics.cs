@@ -164,14 +164,13 @@ namespace UnityEngine {
 		object Get(string p) { object o; return props.TryGetValue(p, out o) ? o : null; }
 	}
 
+	// Nothing reads a draw's own properties back, so none are kept.
 	public sealed class MaterialPropertyBlock {
-		internal readonly Dictionary<string, object> props = new Dictionary<string, object>();
-
-		public void Clear() { props.Clear(); }
-		public void SetFloat(string p, float f) { props[p] = f; }
-		public void SetVector(string p, Vector4 v) { props[p] = v; }
-		public void SetVectorArray(string p, Vector4[] v) { props[p] = v.Clone(); }
-		public void SetBuffer(string p, ComputeBuffer b) { props[p] = b; }
+		public void Clear() { }
+		public void SetFloat(string p, float f) { }
+		public void SetVector(string p, Vector4 v) { }
+		public void SetVectorArray(string p, Vector4[] v) { }
+		public void SetBuffer(string p, ComputeBuffer b) { }
 	}
 
 	public sealed class ComputeBuffer {
@@ -205,10 +204,9 @@ namespace UnityEngine {
 		}
 	}
 
-	// Kernels and parameters are kept; no GPU work is done.
+	// Kernels are kept; no GPU work is done, so parameters are not.
 	public sealed class ComputeShader : Object {
 		internal readonly List<string> kernels = new List<string>();
-		readonly Dictionary<string, object> props = new Dictionary<string, object>();
 
 		public int FindKernel(string k) {
 			int i = kernels.IndexOf(k);
@@ -218,9 +216,9 @@ namespace UnityEngine {
 			return i;
 		}
 
-		public void SetVector(string p, Vector4 v) { props[p] = v; }
-		public void SetVectorArray(string p, Vector4[] v) { props[p] = v.Clone(); }
-		public void SetBuffer(int kernel, string p, ComputeBuffer b) { props[kernels[kernel] + "." + p] = b; }
+		public void SetVector(string p, Vector4 v) { }
+		public void SetVectorArray(string p, Vector4[] v) { }
+		public void SetBuffer(int kernel, string p, ComputeBuffer b) { }
 
 		public void Dispatch(int kernel, int x, int y, int z) {
 		}

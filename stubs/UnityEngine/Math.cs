@@ -159,7 +159,7 @@ namespace UnityEngine {
 	public struct Bounds {
 		Vector3 c, e;
 		public Bounds(Vector3 center, Vector3 size) { c = center; e = size * 0.5f; }
-				public Vector3 extents => e;
+		public Vector3 extents => e;
 		public Vector3 min => c - e;
 		public Vector3 max => c + e;
 		public void Encapsulate(Vector3 p) {
