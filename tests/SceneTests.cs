@@ -116,7 +116,7 @@ namespace Dordator.Rings.Tests {
 			Assert.EndsWith("fadeout from 25.00", At(Example.Value, 29).TrimEnd());
 			Assert.Contains("[host] left the scene: Jool ring mesh Kopernicus/Rings fadeout from 25.00", Example.Value);
 			Assert.EndsWith("fadeout from 25.00", At(Host(Scene("height = 200", "height = 30000", "seconds = 40", "seconds = 2")), 1).TrimEnd());
-			string unlit = Host(Scene("unlit = false", "unlit = true", "seconds = 40", "seconds = 2"));
+			string unlit = Host(Scene("unlit = false", "unlit = true", "seconds = 40", "seconds = 12"));
 			Assert.EndsWith("Jool ring mesh Dordator/RingMeshFade", At(unlit, 1).TrimEnd());
 			Assert.Contains("[host] left the scene: Jool ring mesh Unlit/Transparent", unlit);
 		}
