@@ -129,10 +129,11 @@ namespace Dordator.Rings {
 			if (rc >= 0) {
 				return rc;
 			}
-			bad++;
+			// Workers may fail at the same time, so the count is taken atomically.
+			int n = System.Threading.Interlocked.Increment(ref bad);
 			// Failures 1, 2, 3, 600, 1200 and so on are logged, the rest only counted.
-			if (bad <= 3 || bad % 600 == 0) {
-				RLog.Error("native " + fn + " returned " + rc + (rc == -1 ? " (bad argument)" : rc == -2 ? " (buffer too small)" : "") + ", " + bad + " failure(s) so far");
+			if (n <= 3 || n % 600 == 0) {
+				RLog.Error("native " + fn + " returned " + rc + (rc == -1 ? " (bad argument)" : rc == -2 ? " (buffer too small)" : "") + ", " + n + " failure(s) so far");
 			}
 			return rc;
 		}
