@@ -16,6 +16,10 @@ namespace Dordator.Rings {
 			if (flipped.TryGetValue(src, out got) && got != null && got.IsCreated()) {
 				return got;
 			}
+			// The lost target is destroyed before it is replaced, so its memory is freed.
+			if (got != null) {
+				Object.Destroy(got);
+			}
 			try {
 				// Width is kept in 64..8192 and height in 1..8, so a 32×1 strip becomes a 64×1
 				// target.
