@@ -1118,8 +1118,8 @@ namespace Dordator.Rings
                 double partnerD = 0;
                 foreach (RingInfo ri in rings)
                 {
+                    // Each ring was oriented once this frame in the loop above.
                     if (ri == best || ri.body != best.body || ri.tf == null || ri.body == null) continue;
-                    Orient(ri, ut);
                     // 0.99995 is about 0.57°. Abs accepts a neighbour whose normal points the
                     // other way, since that is the same plane.
                     if (Math.Abs(Vector3d.Dot(ri.nNow, nW)) < 0.99995) continue;
