@@ -1565,7 +1565,7 @@ namespace Dordator.Rings
             cull.SetBuffer(kernel, "_Rows", rows);
             cull.SetVector("_Layout", new Vector4(o.cellsPerRow, ly.slots, o.rows, ly.cell * k));
             cull.SetVector("_Class", new Vector4(ly.sMin * k * sz, ly.sMax * k * sz, o.sigma, ly.seed));
-            cull.SetVector("_Band", new Vector4(ly.bandIn, o.bandOut, ly.growIn, o.growOut));
+            cull.SetVector("_Band", new Vector4(ly.bandIn * k, o.bandOut, ly.growIn * k, o.growOut));
             cull.SetVector("_Variant", new Vector4(0f, nv, 0f, 0f));
             cull.SetVector("_Cull", new Vector4(viewCull ? 1f : 0f, o.count, 0f, 0f));
             for (int i = 0; i < 3; i++)
@@ -1683,9 +1683,9 @@ namespace Dordator.Rings
                     sigma = ly.sigma,
                     seed = ly.seed,
                     perCell = ly.perCell,
-                    bandIn = ly.bandIn,
+                    bandIn = ly.bandIn * k,
                     bandOut = ly.bandOut * k,
-                    growIn = ly.growIn,
+                    growIn = ly.growIn * k,
                     growOut = ly.growOut * k,
                     cull = cfg.rockCull && !(ly.shadows && cfg.rockShadows) ? 1 : 0,
                     pad = pts ? 1 : 2,
@@ -1739,7 +1739,7 @@ namespace Dordator.Rings
                     p.SetBuffer("_Rows", rows);
                     p.SetVector("_Layout", new Vector4(o.cellsPerRow, ly.slots, o.rows, ly.cell * k));
                     p.SetVector("_Class", new Vector4(ly.sMin * k * sz, ly.sMax * k * sz, o.sigma, ly.seed));
-                    p.SetVector("_Band", new Vector4(ly.bandIn, o.bandOut, ly.growIn, o.growOut));
+                    p.SetVector("_Band", new Vector4(ly.bandIn * k, o.bandOut, ly.growIn * k, o.growOut));
                     p.SetVector("_Variant", new Vector4(v, nv, 0f, 0f));
                     Graphics.DrawMeshInstancedProcedural(gpuMesh[lod, v], 0, gpuMat, bb, o.count, p, sh, true, 0, cam,
                                                          LightProbeUsage.Off, null);
