@@ -23,7 +23,7 @@ namespace Dordator.Rings
         private RingSettings cfg;
         private bool firstRun = true;
         private Type ringType;
-        private System.Reflection.FieldInfo fInner, fOuter, fBody, fTex, fColor, fMr;
+        private FieldInfo fInner, fOuter, fBody, fTex, fColor, fMr;
         // Kopernicus Ring keeps the real plane of its rotation model here.
         private FieldInfo fTilt, fLock, fPeriod, fLan;
 
@@ -138,7 +138,7 @@ namespace Dordator.Rings
             public bool points;
             // GPU path: rows written each frame into round-robin buffers,
             // instances generated (and, with lists, culled) on the GPU.
-            public readonly Vector4[] rowData = new Vector4[3 * 256];
+            public readonly Vector4[] rowData = new Vector4[3 * MaxRows];
             public readonly ComputeBuffer[] bufs = new ComputeBuffer[BufferSets];
             public int lastSet = -1;
             public RnLayerOut lastOut;
@@ -379,7 +379,7 @@ namespace Dordator.Rings
                         // 3 × MaxRows rows of Vector4, 16 bytes each, per buffer set.
                         for (int b = 0; b < BufferSets; b++) ly.bufs[b] = new ComputeBuffer(3 * MaxRows, 16);
                     }
-                    if (gpuRocks) SetupLists();
+                    SetupLists();
                 }
                 RLog.Info("native core ok, rocks " + (gpuRocks ? "on the GPU (" + layers.Length
                     + " bands" + (listRocks ? ", culled into lists" : ", procedural") + ")"
@@ -1473,8 +1473,7 @@ namespace Dordator.Rings
                 for (int i = 0; i < order.Length; i++)
                 {
                     RockLayer ly = layers[order[i]];
-                    Material m = new Material(s) { name = "DordatorRingRockList " + layers[order[i]].name, renderQueue = 2000 + i };
-                    ly.mat = m;
+                    ly.mat = new Material(s) { name = "DordatorRingRockList " + ly.name, renderQueue = 2000 + i };
                 }
                 for (int i = 0; i < 3; i++)
                     dummy[i] = new ComputeBuffer(1, RockOutStride, ComputeBufferType.Append);
