@@ -53,7 +53,7 @@ namespace Dordator.Rings
             public Material mat;
             public Shader orig;
             public bool skipped, faded;
-            public float f0, f1, f2;
+            public float fadeStart, fadeStop, fadeMinAlpha;
             public bool lockRot, analytic = true, trusted;
             public float period, lan;
             public Quaternion tilt = Quaternion.identity, rel = Quaternion.identity;
@@ -592,23 +592,23 @@ namespace Dordator.Rings
                     int fi = ext.x < ext.y ? (ext.x < ext.z ? 0 : 2) : (ext.y < ext.z ? 1 : 2);
                     ri.nLocal = fi == 1 ? Vector3.up : fi == 0 ? Vector3.right : Vector3.forward;
                     ri.xLocal = fi == 0 ? Vector3.up : Vector3.right;
-                    double ri0 = double.MaxValue, ro = 0;
+                    double meshInner = double.MaxValue, meshOuter = 0;
                     // An unreadable mesh, or a failed radius pass, leaves inner at MaxValue and
                     // outer at 0. The check two lines down then always falls back to the
                     // configured radii.
-                    if (m.isReadable && !Rn.Radii(m.vertices, ri.nLocal, out ri0, out ro)) { ri0 = double.MaxValue; ro = 0; }
+                    if (m.isReadable && !Rn.Radii(m.vertices, ri.nLocal, out meshInner, out meshOuter)) { meshInner = double.MaxValue; meshOuter = 0; }
                     // The mesh lives in scaled space, so its radii are scaled back up by the
                     // renderer's scale and the scaled-space factor. Only x of the scale is used.
                     double lossy = mr.transform.lossyScale.x * ScaledSpace.ScaleFactor;
-                    ri.inner = ri0 * lossy; ri.outer = ro * lossy;
+                    ri.inner = meshInner * lossy; ri.outer = meshOuter * lossy;
                     // The configured radii are read in thousandths of the body radius. For
                     // example, 1500 on a 600 km body gives 900 km.
-                    double fri = System.Convert.ToSingle(fInner.GetValue(c)) / 1000.0 * b.Radius;
-                    double fro = System.Convert.ToSingle(fOuter.GetValue(c)) / 1000.0 * b.Radius;
+                    double configInner = System.Convert.ToSingle(fInner.GetValue(c)) / 1000.0 * b.Radius;
+                    double configOuter = System.Convert.ToSingle(fOuter.GetValue(c)) / 1000.0 * b.Radius;
                     // Mesh radii more than 25% off the configured outer radius, or with an inner
                     // radius inside half the body, are taken as wrong, and the config values are
                     // used instead.
-                    if (Math.Abs(ri.outer - fro) > 0.25 * fro || ri.inner <= b.Radius * 0.5) { ri.inner = fri; ri.outer = fro; }
+                    if (Math.Abs(ri.outer - configOuter) > 0.25 * configOuter || ri.inner <= b.Radius * 0.5) { ri.inner = configInner; ri.outer = configOuter; }
                     ri.analytic = fTilt != null && fLock != null && fPeriod != null && fLan != null;
                     if (ri.analytic)
                     {
@@ -1269,9 +1269,9 @@ namespace Dordator.Rings
                         float scale = (float)ScaledSpace.ScaleFactor;
                         // The material's own values are kept so RestoreMeshes can put them back
                         // exactly.
-                        ri.f0 = ri.mat.GetFloat("fadeoutStartDistance");
-                        ri.f1 = ri.mat.GetFloat("fadeoutStopDistance");
-                        ri.f2 = ri.mat.GetFloat("fadeoutMinAlpha");
+                        ri.fadeStart = ri.mat.GetFloat("fadeoutStartDistance");
+                        ri.fadeStop = ri.mat.GetFloat("fadeoutStopDistance");
+                        ri.fadeMinAlpha = ri.mat.GetFloat("fadeoutMinAlpha");
                         ri.mat.SetFloat("fadeoutStartDistance", 20000f * k / scale);
                         ri.mat.SetFloat("fadeoutStopDistance", 2000f * k / scale);
                         ri.mat.SetFloat("fadeoutMinAlpha", 0f);
@@ -1315,9 +1315,9 @@ namespace Dordator.Rings
                     {
                         if (ri.mat != null)
                         {
-                            ri.mat.SetFloat("fadeoutStartDistance", ri.f0);
-                            ri.mat.SetFloat("fadeoutStopDistance", ri.f1);
-                            ri.mat.SetFloat("fadeoutMinAlpha", ri.f2);
+                            ri.mat.SetFloat("fadeoutStartDistance", ri.fadeStart);
+                            ri.mat.SetFloat("fadeoutStopDistance", ri.fadeStop);
+                            ri.mat.SetFloat("fadeoutMinAlpha", ri.fadeMinAlpha);
                         }
                     }
                     catch (Exception) { }

@@ -122,7 +122,7 @@ namespace Dordator.Rings {
 		}
 
 		// Native failures are logged, throttled, rather than hidden.
-		static int bad;
+		static int failures;
 
 		public static int Check(int rc, string fn) {
 			// Non-negative codes pass through; each negative one is counted.
@@ -130,7 +130,7 @@ namespace Dordator.Rings {
 				return rc;
 			}
 			// Workers may fail at the same time, so the count is taken atomically.
-			int n = System.Threading.Interlocked.Increment(ref bad);
+			int n = System.Threading.Interlocked.Increment(ref failures);
 			// Failures 1, 2, 3, 600, 1200 and so on are logged, the rest only counted.
 			if (n <= 3 || n % 600 == 0) {
 				RLog.Error("native " + fn + " returned " + rc + (rc == -1 ? " (bad argument)" : rc == -2 ? " (buffer too small)" : "") + ", " + n + " failure(s) so far");

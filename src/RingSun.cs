@@ -14,15 +14,15 @@ namespace Dordator.Rings {
 
 		static List<Sun> Suns() {
 			// A rescan is due when the list is empty or any Sun in it has been destroyed.
-			bool have = suns.Count == 0;
-			for (int i = 0; i < suns.Count && !have; ++i) {
+			bool stale = suns.Count == 0;
+			for (int i = 0; i < suns.Count && !stale; ++i) {
 				if (suns[i] == null) {
-					have = true;
+					stale = true;
 				}
 			}
 			// Rescans are throttled to one every two seconds of unscaled time, so they still run
 			// while the game is paused.
-			if (have && Time.unscaledTime >= nextSearch) {
+			if (stale && Time.unscaledTime >= nextSearch) {
 				nextSearch = Time.unscaledTime + 2f;
 				suns.Clear();
 				stars.Clear();
