@@ -79,7 +79,7 @@ typedef struct {
 	float sMin, sMax, cell, sigma;
 	float seed, perCell;
 	float bandIn, bandOut, growIn, growOut;
-	int cull, pad;
+	int cull, padCells;
 } RnLayer;
 
 typedef struct {
@@ -468,7 +468,7 @@ RN_API int rn_gpu_rows(const RnCtx *c, const uint8_t *s0, const uint8_t *s1, con
 				continue;
 			}
 			if (l->cull) {
-				/* A row meets the (convex) cone in one run of cells: trim both ends, keep pad cells. */
+				/* A row meets the (convex) cone in one run of cells: trim both ends to it, then widen by padCells each side. */
 				double rad = 0.5 * hypot(cell, r * dpsi) + size;
 				int64_t a = ja, e = jb;
 				while (a <= e && !seen(c, m, r, (a + 0.5) * dpsi - psiC, rad, h)) {
@@ -480,8 +480,8 @@ RN_API int rn_gpu_rows(const RnCtx *c, const uint8_t *s0, const uint8_t *s1, con
 				while (!seen(c, m, r, (e + 0.5) * dpsi - psiC, rad, h)) {
 					e--;
 				}
-				ja = a - l->pad > ja ? a - l->pad : ja;
-				jb = e + l->pad < jb ? e + l->pad : jb;
+				ja = a - l->padCells > ja ? a - l->padCells : ja;
+				jb = e + l->padCells < jb ? e + l->padCells : jb;
 			}
 			for (j = ja; j <= jb; j = jn) {
 				int64_t cm = mod64(j, n), left = n - cm < BLOCK - cm % BLOCK ? n - cm : BLOCK - cm % BLOCK;

@@ -1687,7 +1687,7 @@ namespace Dordator.Rings
                     growIn = ly.growIn * k,
                     growOut = ly.growOut * k,
                     cull = cfg.rockCull && !(ly.shadows && cfg.rockShadows) ? 1 : 0,
-                    pad = pts ? 1 : 2,
+                    padCells = pts ? 1 : 2,
                 };
 
                 RnLayerOut o;

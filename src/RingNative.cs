@@ -239,7 +239,8 @@ namespace Dordator.Rings {
 	}
 
 	/// <summary>
-	/// slots and lod come first as ints; the trailing pad keeps the size at 56 bytes.
+	/// slots and lod come first as ints; padCells, the cells a culled row keeps past each end of
+	/// its visible run, ends it at 56 bytes.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential)]
 	internal struct RnLayer {
@@ -249,7 +250,7 @@ namespace Dordator.Rings {
 		public float seed, perCell;
 		public float bandIn, bandOut, growIn, growOut;
 		public int cull;
-		public int pad;
+		public int padCells;
 	}
 
 	[StructLayout(LayoutKind.Sequential)]

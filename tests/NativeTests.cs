@@ -100,7 +100,7 @@ namespace Dordator.Rings.Tests {
 			RnCtx c = Ctx(7.2e7, 1.2e8);
 			var l = new RnLayer {
 				slots = 2, sMin = 15, sMax = 80, cell = 1200, sigma = 200, seed = 4, perCell = 1.7f,
-				bandIn = 25000, bandOut = 90000, growIn = 3000, growOut = 30000, pad = 1,
+				bandIn = 25000, bandOut = 90000, growIn = 3000, growOut = 30000, padCells = 1,
 			};
 			var rows = new Vector4[3 * 256];
 			Assert.True(Rn.GpuRows(ref c, null, null, ref l, 50000, rows, 256, out RnLayerOut o));
