@@ -149,11 +149,11 @@ namespace Dordator.Rings
             public int argsKey = -1;
         }
 
-        private const float SpikePhase = 10f;    // seconds per variation
+        private const float SpikePhaseSeconds = 10f; // seconds per variation
         private enum Probe { None, Off, Frozen, Lod0, OneShape, NoShadows, Tiny, NoPoints, PointsOnly, OneBand,
                              Cpu, Procedural }
         // Where the time goes: a fixed run of settings over the same spot,
-        // SpikePhase seconds each, with frame rate, hitch counts and the
+        // SpikePhaseSeconds each, with frame rate, hitch counts and the
         // worst frame.
         private readonly Probe[] SpikeSteps = { Probe.None,      Probe.Off,      Probe.Procedural,
                                                 Probe.None,      Probe.Off,      Probe.Procedural };
@@ -191,7 +191,7 @@ namespace Dordator.Rings
                 cfg.rocks = test != Probe.Off && spRocks;
                 spT0 = now; spWorst = 0f; spGpuWorst = 0f; spOver50 = spOver200 = 0;
                 Say("spike test " + (spikePhase + 1) + "/" + SpikeNames.Length + ": " + SpikeNames[spikePhase]
-                    + " for " + SpikePhase.ToString("F0") + " s");
+                    + " for " + SpikePhaseSeconds.ToString("F0") + " s");
                 return;
             }
             spFrames++;
@@ -199,7 +199,7 @@ namespace Dordator.Rings
             if (gpuRecent > spGpuWorst) spGpuWorst = gpuRecent;
             if (dt > 0.05f) spOver50++;
             if (dt > 0.2f) spOver200++;
-            if (now - spT0 < SpikePhase) return;
+            if (now - spT0 < SpikePhaseSeconds) return;
 
             spikeRows.Add(SpikeNames[spikePhase].PadRight(26) + (spFrames / (now - spT0)).ToString("F0") + " fps, "
                 + spOver50 + " frames over 50 ms, " + spOver200 + " over 200 ms, worst " + (spWorst * 1000f).ToString("F0")
@@ -209,7 +209,7 @@ namespace Dordator.Rings
             if (spikePhase >= SpikeNames.Length)
             {
                 spikePhase = -1; cfg.rocks = spRocks; test = Probe.None;
-                RLog.Info("spike test results (" + SpikePhase.ToString("F0") + " s each):\n  "
+                RLog.Info("spike test results (" + SpikePhaseSeconds.ToString("F0") + " s each):\n  "
                           + string.Join("\n  ", spikeRows.ToArray()));
                 Say("spike test done, results in KSP.log");
             }
@@ -715,8 +715,8 @@ namespace Dordator.Rings
             // Scans run from Update on a timer. LateUpdate reads rings between scans.
             if (broken || Time.unscaledTime < nextScan) return;
             // While nothing has been found, the first few scans repeat every
-            // SpikePhase seconds; after that every ten minutes.
-            nextScan = Time.unscaledTime + ((rings.Count == 0 && scans < 6) ? SpikePhase : 600);
+            // SpikePhaseSeconds; after that every ten minutes.
+            nextScan = Time.unscaledTime + ((rings.Count == 0 && scans < 6) ? SpikePhaseSeconds : 600);
             scans++;
             long t0 = System.Diagnostics.Stopwatch.GetTimestamp();
             try { Scan(); } catch (Exception e) { RLog.Exception("scan", e); }
