@@ -60,9 +60,9 @@ namespace Dordator.Rings {
 							}
 						}
 					};
-					var ts = new System.Threading.Thread[Workers];
+					var ts = new Thread[Workers];
 					for (int i = 0; i < Workers; ++i) {
-						ts[i] = new System.Threading.Thread(each) { IsBackground = true };
+						ts[i] = new Thread(each) { IsBackground = true };
 						ts[i].Start();
 					}
 					foreach (var t in ts) {

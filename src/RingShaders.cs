@@ -98,7 +98,7 @@ namespace Dordator.Rings {
 
 		// Lumen's shader lookup, reached through reflection so Rings keeps
 		// running when Lumen is absent.
-		static System.Reflection.MethodInfo lumenGet;
+		static MethodInfo lumenGet;
 		static bool lumenSearched;
 
 		// True when a loaded dordator-shaders bundle carries the rock material.

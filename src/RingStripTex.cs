@@ -25,13 +25,12 @@ namespace Dordator.Rings {
 				// target.
 				int w = Mathf.Clamp(src.width, 64, 8192);
 				int h = Mathf.Clamp(src.height, 1, 8);
-				var rt = new RenderTexture(w, h, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default);
-				rt.name = "DordatorRingStrip(" + src.name + ")";
-				rt.useMipMap = true;
-				rt.autoGenerateMips = true;
-				rt.wrapMode = TextureWrapMode.Clamp;
-				rt.filterMode = FilterMode.Trilinear;
-				got = rt;
+				got = new RenderTexture(w, h, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default);
+				got.name = "DordatorRingStrip(" + src.name + ")";
+				got.useMipMap = true;
+				got.autoGenerateMips = true;
+				got.wrapMode = TextureWrapMode.Clamp;
+				got.filterMode = FilterMode.Trilinear;
 				got.Create(); // Blit needs it
 
 				// Flip along the strip only.
