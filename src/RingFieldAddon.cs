@@ -321,7 +321,7 @@ namespace Dordator.Rings
                 cfg = RingSettings.Load();
                 if (!cfg.enabled) { RLog.Info("ring fields off in the settings"); enabled = false; return; }
                 if (!Rn.Available) { RLog.Error(Rn.Error + " - ring fields off"); enabled = false; return; }
-                Shader rm, gr;
+                Shader rockShader, gpuShader;
 
                 foreach (AssemblyLoader.LoadedAssembly la in AssemblyLoader.loadedAssemblies)
                     if (la.assembly != null && la.name == "Kopernicus")
@@ -350,22 +350,22 @@ namespace Dordator.Rings
                 if (fTilt == null || fLock == null || fPeriod == null || fLan == null)
                     RLog.Warn("Kopernicus Ring has no rotation fields, the ring plane is read from its transform");
 
-                rm = RingShaders.Ring("Dordator/RingRock");
+                rockShader = RingShaders.Ring("Dordator/RingRock");
                 meshShader = RingShaders.Ring("Dordator/RingMeshFade");
-                instanced = rm != null;
+                instanced = rockShader != null;
                 // Without the bundle shader the main copy is used, and instancing only if that
                 // copy keeps it.
-                if (rm == null) { rm = RingShaders.Main("Dordator/RingRock"); instanced = RingShaders.MainKeepsInstancing(); }
-                if (rm == null || !rm.isSupported)
+                if (rockShader == null) { rockShader = RingShaders.Main("Dordator/RingRock"); instanced = RingShaders.MainKeepsInstancing(); }
+                if (rockShader == null || !rockShader.isSupported)
                 { RLog.Error("Dordator/RingRock shader missing, ring fields off (needs Shaders/dordator-rings-windows.unity3d)"); enabled = false; return; }
 
-                gr = RingShaders.Ring("Dordator/RingRockGPU");
+                gpuShader = RingShaders.Ring("Dordator/RingRockGPU");
                 // The GPU path needs the GPU shader and instancing support; otherwise the CPU path
                 // draws.
-                gpuRocks = gr != null && gr.isSupported && SystemInfo.supportsInstancing;
+                gpuRocks = gpuShader != null && gpuShader.isSupported && SystemInfo.supportsInstancing;
                 if (gpuRocks)
                 {
-                    gpuMat = new Material(gr) { name = "DordatorRingRockGPU" };
+                    gpuMat = new Material(gpuShader) { name = "DordatorRingRockGPU" };
                     // The first index is subdivision level (LOD 0 to 3), the second the shape;
                     // DrawList indexes it as [lod, shape].
                     gpuMesh = new Mesh[4, 3];
@@ -385,7 +385,7 @@ namespace Dordator.Rings
                     + " bands" + (listRocks ? ", culled into lists" : ", procedural") + ")"
                     : instanced ? "GPU-instanced" : "drawn one by one"));
                 RingNoise.Start();
-                rockMat = new Material(rm) { name = "DordatorRingRock", enableInstancing = instanced };
+                rockMat = new Material(rockShader) { name = "DordatorRingRock", enableInstancing = instanced };
                 rockMesh = new Mesh[Variants];
                 for (int v = 0; v < Variants; v++)
                 {
