@@ -603,8 +603,8 @@ namespace Dordator.Rings
                     ri.inner = meshInner * lossy; ri.outer = meshOuter * lossy;
                     // The configured radii are read in thousandths of the body radius. For
                     // example, 1500 on a 600 km body gives 900 km.
-                    double configInner = System.Convert.ToSingle(fInner.GetValue(c)) / 1000.0 * b.Radius;
-                    double configOuter = System.Convert.ToSingle(fOuter.GetValue(c)) / 1000.0 * b.Radius;
+                    double configInner = Convert.ToSingle(fInner.GetValue(c)) / 1000.0 * b.Radius;
+                    double configOuter = Convert.ToSingle(fOuter.GetValue(c)) / 1000.0 * b.Radius;
                     // Mesh radii more than 25% off the configured outer radius, or with an inner
                     // radius inside half the body, are taken as wrong, and the config values are
                     // used instead.
@@ -614,8 +614,8 @@ namespace Dordator.Rings
                     {
                         ri.tilt = (Quaternion)fTilt.GetValue(c);
                         ri.lockRot = (bool)fLock.GetValue(c);
-                        ri.period = System.Convert.ToSingle(fPeriod.GetValue(c));
-                        ri.lan = System.Convert.ToSingle(fLan.GetValue(c));
+                        ri.period = Convert.ToSingle(fPeriod.GetValue(c));
+                        ri.lan = Convert.ToSingle(fLan.GetValue(c));
                         // The drawn renderer's node transform relative to the
                         // component's own; usually the same object.
                         if (mr.transform != c.transform)
