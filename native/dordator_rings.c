@@ -257,8 +257,12 @@ static void sift(const RnCtx *c, RnRock *o, int i, int n) {
 			break;
 		}
 		dl = cam_d2(c, &o[l]);
-		if (l + 1 < n && cam_d2(c, &o[l + 1]) > dl) {
-			dl = cam_d2(c, &o[++l]);
+		if (l + 1 < n) {
+			double dr = cam_d2(c, &o[l + 1]);
+			if (dr > dl) {
+				dl = dr;
+				l++;
+			}
 		}
 		if (dl <= d) {
 			break;
@@ -272,7 +276,7 @@ static void sift(const RnCtx *c, RnRock *o, int i, int n) {
 /* Rock t of a cell whose hash is g, or 0 where the band or the strip has none. */
 static int make_rock(const RnCtx *c, const uint8_t *s0, const uint8_t *s1, int b, const RockClass *q,
 		int64_t row, int64_t j, double dpsi, double ph, uint64_t g, RnRock *k) {
-	double r = (row + unit(g, 0)) * q->cell, phi, z, w[3], s, u1, a1, a2;
+	double r = (row + unit(g, 0)) * q->cell, phi, cp, sp, z, w[3], s, u1, a1, a2;
 	float col[4];
 	if (!in_band(c, b, r)) {
 		return 0;
@@ -282,11 +286,13 @@ static int make_rock(const RnCtx *c, const uint8_t *s0, const uint8_t *s1, int b
 		return 0; /* kept with the strip's opacity: alpha 0 keeps none */
 	}
 	phi = (j + unit(g, 2)) * dpsi + ph;
+	cp = cos(phi);
+	sp = sin(phi);
 	/* Three uniforms summed: near-Gaussian with unit variance, bounded at 3 sigma. */
 	z = q->sigma * c->thickness * 2.0 * (unit(g, 3) + unit(g, 4) + unit(g, 5) - 1.5);
-	w[0] = c->bodyX + r * (cos(phi) * c->axX + sin(phi) * c->ayX) + z * c->anX;
-	w[1] = c->bodyY + r * (cos(phi) * c->axY + sin(phi) * c->ayY) + z * c->anY;
-	w[2] = c->bodyZ + r * (cos(phi) * c->axZ + sin(phi) * c->ayZ) + z * c->anZ;
+	w[0] = c->bodyX + r * (cp * c->axX + sp * c->ayX) + z * c->anX;
+	w[1] = c->bodyY + r * (cp * c->axY + sp * c->ayY) + z * c->anY;
+	w[2] = c->bodyZ + r * (cp * c->axZ + sp * c->ayZ) + z * c->anZ;
 	if ((w[0] - c->camX) * (w[0] - c->camX) + (w[1] - c->camY) * (w[1] - c->camY)
 			+ (w[2] - c->camZ) * (w[2] - c->camZ) > q->reach * q->reach) {
 		return 0;
